@@ -98,4 +98,24 @@ namespace System.Data.OleDb
 
         public void Dispose() => reader.Dispose();
     }
+
+    public class OleDbDataAdapter
+    {
+        private readonly OleDbCommand command;
+
+        public OleDbDataAdapter(OleDbCommand selectCommand)
+        {
+            command = selectCommand;
+        }
+
+        /// <summary>Adds the command's rows to the data set as the table srcTable.</summary>
+        public int Fill(DataSet dataSet, string srcTable)
+        {
+            var table = new DataTable(srcTable);
+            using (var reader = command.Build().ExecuteReader())
+                table.Load(reader);
+            dataSet.Tables.Add(table);
+            return table.Rows.Count;
+        }
+    }
 }

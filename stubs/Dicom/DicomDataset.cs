@@ -7,6 +7,14 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 
+namespace Dicom.Log
+{
+    /// <summary>Handed to each service; the stand-in logs nothing through it.</summary>
+    public class Logger
+    {
+    }
+}
+
 namespace Dicom
 {
     public sealed class DicomTag
@@ -19,6 +27,18 @@ namespace Dicom
         public static readonly DicomTag StudyDate = new DicomTag(0x0008, 0x0020, "DA");
         public static readonly DicomTag StudyTime = new DicomTag(0x0008, 0x0030, "TM");
         public static readonly DicomTag SOPInstanceUID = new DicomTag(0x0008, 0x0018, "UI");
+        public static readonly DicomTag AccessionNumber = new DicomTag(0x0008, 0x0050, "SH");
+        public static readonly DicomTag Modality = new DicomTag(0x0008, 0x0060, "CS");
+        public static readonly DicomTag ReferringPhysicianName = new DicomTag(0x0008, 0x0090, "PN");
+        public static readonly DicomTag RequestingPhysician = new DicomTag(0x0032, 0x1032, "PN");
+        public static readonly DicomTag AdmissionID = new DicomTag(0x0038, 0x0010, "LO");
+        public static readonly DicomTag ScheduledStationAETitle = new DicomTag(0x0040, 0x0001, "AE");
+        public static readonly DicomTag ScheduledProcedureStepStartDate = new DicomTag(0x0040, 0x0002, "DA");
+        public static readonly DicomTag ScheduledProcedureStepStartTime = new DicomTag(0x0040, 0x0003, "TM");
+        public static readonly DicomTag ScheduledStationName = new DicomTag(0x0040, 0x0010, "SH");
+        public static readonly DicomTag ScheduledProcedureStepSequence = new DicomTag(0x0040, 0x0100, "SQ");
+        public static readonly DicomTag RequestedProcedureID = new DicomTag(0x0040, 0x1001, "SH");
+        public static readonly DicomTag ScheduledProcedureStepStartDateTime = new DicomTag(0x0040, 0x4005, "DT");
         internal static readonly DicomTag TransferSyntaxUID = new DicomTag(0x0002, 0x0010, "UI");
 
         public DicomTag(ushort group, ushort element, string vr)
@@ -229,6 +249,29 @@ namespace Dicom
             var item = Items[tag.Key];
             return item is T found ? found : ((DicomElement)item).Get<T>();
         }
+    }
+
+    public enum DicomStorageCategory
+    {
+        None,
+        Image
+    }
+
+    public sealed record DicomUID(string UID)
+    {
+        public static readonly DicomUID Verification = new DicomUID("1.2.840.10008.1.1");
+        public static readonly DicomUID ModalityWorklistInformationModelFIND = new DicomUID("1.2.840.10008.5.1.4.31");
+
+        /// <summary>The storage SOP classes of PS3.4 all lie under 1.2.840.10008.5.1.4.1.1; the stand-in counts each as Image.</summary>
+        public DicomStorageCategory StorageCategory => UID.StartsWith("1.2.840.10008.5.1.4.1.1.") ? DicomStorageCategory.Image : DicomStorageCategory.None;
+    }
+
+    /// <summary>A status of PS3.7 Annex C, by its code.</summary>
+    public sealed record DicomStatus(ushort Code)
+    {
+        public static readonly DicomStatus Success = new DicomStatus(0x0000);
+        public static readonly DicomStatus Pending = new DicomStatus(0xFF00);
+        public static readonly DicomStatus SOPClassNotSupported = new DicomStatus(0x0122);
     }
 
     public sealed record DicomTransferSyntax(string UID)

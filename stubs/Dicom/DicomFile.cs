@@ -163,3 +163,76 @@ namespace Dicom
         }
     }
 }
+
+namespace Dicom
+{
+    /// <summary>
+    /// Writes a data set tags ascending, values padded to even length, sequences and their items
+    /// with undefined length.
+    /// </summary>
+    internal class DicomWriter
+    {
+        private readonly MemoryStream stream = new MemoryStream();
+        private readonly DicomTransferSyntax syntax;
+
+        internal DicomWriter(DicomTransferSyntax syntax)
+        {
+            this.syntax = syntax;
+        }
+
+        internal static byte[] Write(DicomDataset dataset, DicomTransferSyntax syntax)
+        {
+            var writer = new DicomWriter(syntax);
+            writer.WriteDataset(dataset);
+            return writer.stream.ToArray();
+        }
+
+        private void Number(byte[] value)
+        {
+            if (syntax.IsBigEndian)
+                Array.Reverse(value);
+            stream.Write(value);
+        }
+
+        private void Header(ushort group, ushort element, string vr, uint length)
+        {
+            Number(BitConverter.GetBytes(group));
+            Number(BitConverter.GetBytes(element));
+            if (vr != null && syntax.IsExplicitVR)
+            {
+                stream.Write(Encoding.ASCII.GetBytes(vr));
+                if (!DicomVR.HasLongLength(vr))
+                {
+                    Number(BitConverter.GetBytes((ushort)length));
+                    return;
+                }
+                stream.Write(new byte[2]);
+            }
+            Number(BitConverter.GetBytes(length));
+        }
+
+        private void WriteDataset(DicomDataset dataset)
+        {
+            foreach (var item in dataset.Items.Values)
+            {
+                if (item is DicomSequence sequence)
+                {
+                    Header(item.Tag.Group, item.Tag.Element, "SQ", 0xFFFFFFFF);
+                    foreach (var child in sequence.Items)
+                    {
+                        Header(0xFFFE, 0xE000, null, 0xFFFFFFFF);
+                        WriteDataset(child);
+                        Header(0xFFFE, 0xE00D, null, 0);
+                    }
+                    Header(0xFFFE, 0xE0DD, null, 0);
+                    continue;
+                }
+                var value = ((DicomElement)item).Data;
+                if (value.Length % 2 == 1)
+                    value = [.. value, (byte)(item.VR == "UI" || item.VR == "OB" || item.VR == "UN" ? 0 : ' ')];
+                Header(item.Tag.Group, item.Tag.Element, item.VR, (uint)value.Length);
+                stream.Write(DicomVR.Swap((byte[])value.Clone(), syntax.IsBigEndian ? item.VR : ""));
+            }
+        }
+    }
+}
