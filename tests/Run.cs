@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -29,14 +30,29 @@ namespace Tests
             return dir;
         }
 
-        internal static Process Start(string program, string args, string workingFolder)
+        /// <summary>Starts a program of the run folder; what it prints is added to output.</summary>
+        internal static Process Start(string program, string args, string workingFolder, StringBuilder output = null)
         {
             var start = new ProcessStartInfo(Path.Combine(Folder, program), args)
             {
                 WorkingDirectory = workingFolder,
                 RedirectStandardOutput = true
             };
-            return Process.Start(start);
+            var process = Process.Start(start);
+            process.OutputDataReceived += (sender, e) =>
+            {
+                if (output != null)
+                    lock (output)
+                        output.AppendLine(e.Data);
+            };
+            process.BeginOutputReadLine();
+            return process;
+        }
+
+        internal static string Printed(StringBuilder output)
+        {
+            lock (output)
+                return output.ToString();
         }
 
         /// <summary>Runs a tool to its end and gives what it printed, standard error after standard output.</summary>
