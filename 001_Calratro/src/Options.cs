@@ -9,7 +9,7 @@ namespace Calratro
     public class Options
     {
         public static string driveName = "";
-        public static string driveLabel = ConfigurationManager.AppSettings["DriveLabel"] ?? "";
-        public static bool DoAAA = bool.Parse(ConfigurationManager.AppSettings["DoAAA"] ?? "false");
+        public static string driveLabel = ConfigurationManager.AppSettings["DriveLabel"];
+        public static bool DoAAA = bool.Parse(ConfigurationManager.AppSettings["DoAAA"]);
     }
 }
