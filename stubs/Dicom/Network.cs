@@ -290,9 +290,9 @@ namespace Dicom.Network
         private static DicomAssociation ReadAssociation(byte[] pdu)
         {
             var association = new DicomAssociation { CalledAE = Encoding.ASCII.GetString(pdu, 4, 16).Trim(), Titles = pdu[4..36] };
-            for (var i = 68; i < pdu.Length; i += 4 + (int)BigEndian(pdu, i + 2, 2))
+            for (int i = 68, end; i < pdu.Length; i = end)
             {
-                var end = i + 4 + (int)BigEndian(pdu, i + 2, 2);
+                end = i + 4 + (int)BigEndian(pdu, i + 2, 2);
                 if (pdu[i] == 0x20)
                 {
                     var context = new DicomPresentationContext(pdu[i + 4]);
