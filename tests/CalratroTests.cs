@@ -35,6 +35,8 @@ namespace Tests
                     Find(dir, "-k PatientName=Do -k PatientID" + sps + day + time));
                 Assert.Equal("Roe^Ann P300 19900101 F 20200101 090000 20200101090000",
                     Find(dir, "-xi -k PatientName -k PatientID=P3" + sps + "20200101" + time + "0800-1000"));
+                // A date without a time key covers that whole day.
+                Assert.Equal("Doe^Jane P100 19700203 F " + day + " 103000 " + day + "103000", Find(dir, "-k PatientID=P1" + sps + day));
 
                 // Without a scheduled step the window is today.
                 var all = Find(dir, "-k PatientID");

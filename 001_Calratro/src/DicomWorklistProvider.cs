@@ -78,11 +78,11 @@ namespace Calratro
             if (sequence != null && sequence.Items.Count != 0)
             {
                 var sps = sequence.Items[0];
-                var d = sps.GetTagValue<DicomDateRange>(DicomTag.ScheduledProcedureStepStartDate);
-                var t = sps.GetTagValue<DicomDateRange>(DicomTag.ScheduledProcedureStepStartTime);
+                // A missing date key means today, a missing time key the whole day.
+                var d = sps.GetTagValue<DicomDateRange>(DicomTag.ScheduledProcedureStepStartDate) ?? new DicomDateRange { Minimum = today, Maximum = today };
+                var t = sps.GetTagValue<DicomDateRange>(DicomTag.ScheduledProcedureStepStartTime) ?? new DicomDateRange { Minimum = today, Maximum = tomorrow.AddTicks(-1) };
                 // Date and time ranges are combined, e.g. dates 2024-03-01 to 2024-03-02 with
-                // times 08:30 to 17:15 give 08:30 on the first day to 17:15 on the second. A
-                // missing date or time range item throws here.
+                // times 08:30 to 17:15 give 08:30 on the first day to 17:15 on the second.
                 start = d.Minimum;
                 start = start.AddHours(t.Minimum.Hour);
                 start = start.AddMinutes(t.Minimum.Minute);

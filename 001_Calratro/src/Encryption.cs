@@ -22,7 +22,7 @@ namespace Calratro
                 start.Arguments = "E;" + inputFile + ";" + cryptFile + ";<ENCRYPTION_KEY_PREFIX>" + key;
                 start.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
 
-                var e = new Process();
+                using var e = new Process();
                 e.StartInfo = start;
                 e.Start();
 
@@ -49,7 +49,7 @@ namespace Calratro
                 start.UseShellExecute = false;
                 start.CreateNoWindow = true;
 
-                var e = new Process();
+                using var e = new Process();
                 e.StartInfo = start;
                 e.Start();
                 e.WaitForExit(360000);

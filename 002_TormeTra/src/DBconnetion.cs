@@ -47,12 +47,12 @@ namespace TormeTra
                 comand.CommandText = "insert into tblPatients (PATID, LastName, FirstName, DOB, Sex) Values (@PATID, @LastName, @FirstName, @DOB, @Sex)";
                 DebugLog.WriteLine("insert into tblPatients (PATID, LastName, FirstName, DOB, Sex) Values ("
                     + PATID + "," + names[0] + "," + names[1] + ","
-                    + req.Dataset.Get<DateTime>(DicomTag.PatientBirthDate).ToString() + ","
+                    + DateOrNull(req.Dataset, DicomTag.PatientBirthDate) + ","
                     + req.Dataset.Get<string>(DicomTag.PatientSex) + ")", "InsertImageToDB");
                 comand.Parameters.AddWithValue("@PATID", PATID);
                 comand.Parameters.AddWithValue("@LastName", names[0]);
                 comand.Parameters.AddWithValue("@FirstName", names[1]);
-                comand.Parameters.AddWithValue("@DOB", req.Dataset.Get<DateTime>(DicomTag.PatientBirthDate));
+                comand.Parameters.AddWithValue("@DOB", DateOrNull(req.Dataset, DicomTag.PatientBirthDate));
                 comand.Parameters.AddWithValue("@Sex", req.Dataset.Get<string>(DicomTag.PatientSex));
                 try
                 {
@@ -94,21 +94,22 @@ namespace TormeTra
                     // connection.
                     reader.Dispose();
                     reader.Close();
+                    object StudyTime = DateOrNull(req.Dataset, DicomTag.StudyTime) is DateTime time ? time.ToShortTimeString() : DBNull.Value;
                     OleDbCommand comand = new OleDbCommand();
                     comand.CommandText = "insert into tblStudies (FKeyPATID, StudyDate, StudyTime, StudyUID) Values (@PATID, @StudyDate, @StudyTime, @StudyUID)";
                     comand.Connection = con;
                     comand.Parameters.AddWithValue("@PATID", PATID);
-                    comand.Parameters.AddWithValue("@StudyDate", req.Dataset.Get<DateTime>(DicomTag.StudyDate));
-                    comand.Parameters.AddWithValue("@StudyTime", req.Dataset.Get<DateTime>(DicomTag.StudyTime).ToShortTimeString());
+                    comand.Parameters.AddWithValue("@StudyDate", DateOrNull(req.Dataset, DicomTag.StudyDate));
+                    comand.Parameters.AddWithValue("@StudyTime", StudyTime);
                     comand.Parameters.AddWithValue("@StudyUID", StudyUID);
                     DebugLog.WriteLine("insert into tblStudies (FKeyPATID, StudyDate, StudyTime, StudyUID) Values ("
-                        + PATID + "," + req.Dataset.Get<DateTime>(DicomTag.StudyDate) + ","
-                        + req.Dataset.Get<DateTime>(DicomTag.StudyTime).ToShortTimeString() + ","
+                        + PATID + "," + DateOrNull(req.Dataset, DicomTag.StudyDate) + ","
+                        + StudyTime + ","
                         + StudyUID, "InsertImageToDB");
                     comand.ExecuteNonQuery();
 
                     // Re-runs the same select to read back the new StudyID; if that also finds no
-                    // row, reader[0] throws and StudyID stays empty.
+                    // row, reader[0] throws and the image is not registered.
                     reader = command.ExecuteReader();
                     reader.Read();
                     StudyID = reader[0].ToString();
@@ -117,6 +118,7 @@ namespace TormeTra
             catch (Exception e)
             {
                 ErrorLog.WriteLine(e, "InsertImageToDB - Register Study");
+                throw;
             }
             finally
             {
@@ -125,8 +127,6 @@ namespace TormeTra
 
             //Registrar imagem
             String ImageUid = req.Dataset.Get<string>(DicomTag.SOPInstanceUID);
-            // From here StudyID may be empty if study registration failed; the image is still
-            // checked and inserted with that value.
             command = new OleDbCommand();
             command.CommandText = "Select Count(*) from tblImages where ImageUID=@ImageUID and FKeyStudyID=@StudyID";
             command.Connection = con;
@@ -179,6 +179,17 @@ namespace TormeTra
             {
                 CloseConnection(con);
             }
+        }
+
+        /// <summary>
+        /// The date or time of a DA or TM element, or DBNull when it is empty, as in anonymized
+        /// images.
+        /// </summary>
+        private static object DateOrNull(DicomDataset dataset, DicomTag tag)
+        {
+            if (dataset.Get<string>(tag) == "")
+                return DBNull.Value;
+            return dataset.Get<DateTime>(tag);
         }
 
         /// <summary>

@@ -75,8 +75,8 @@ namespace TormeTra
                         }
                         catch (Exception e)
                         {
-                            // A file that fails to open or move stays in Temp and is retried every
-                            // pass, logging the error each time.
+                            // A file that fails to open, register or move stays in Temp and is retried
+                            // every pass, logging the error each time.
                             ErrorLog.WriteLine(e, " Main");
 
                         }
