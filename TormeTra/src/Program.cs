@@ -19,10 +19,10 @@ namespace TormeTra
         private static void Main(string[] args)
         {
             //Verifica se existe algum processo com o mesmo nome em execução
-            String RandomLoadName = Process.GetCurrentProcess().ProcessName;
+            String processName = Process.GetCurrentProcess().ProcessName;
             // The process list includes this process, so more than one entry means another copy is
             // already running and this one exits.
-            Process[] processes = Process.GetProcessesByName(RandomLoadName);
+            Process[] processes = Process.GetProcessesByName(processName);
 
             if (processes.Length > 1)
             {
@@ -58,8 +58,7 @@ namespace TormeTra
                     {
                         try
                         {
-                            DicomFile file = new DicomFile();
-                            file = DicomFile.Open(path);
+                            DicomFile file = DicomFile.Open(path);
                             DBconnetion.InsertImageToDB(file);
 
                             // A file of the same name already in storage means this image arrived
