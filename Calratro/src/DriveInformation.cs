@@ -10,7 +10,7 @@ namespace Calratro
     /// The first flag signals a changed appointment file count, the second a changed images folder
     /// count.
     /// </summary>
-    public delegate void LoadListsDel(bool lade, bool lai);
+    public delegate void LoadListsDel(bool gdtChanged, bool imagesChanged);
 
     public class DriveInformation
     {
@@ -65,25 +65,25 @@ namespace Calratro
                     NAAA = 0;
                 }
 
-                var lade = false;
-                var lai = false;
+                var gdtChanged = false;
+                var imagesChanged = false;
 
                 // A change in either direction raises the flag, including dropping to zero when
                 // the drive is removed.
                 if (lastGDTCount != NGDTs)
                 {
                     lastGDTCount = NGDTs;
-                    lade = true;
+                    gdtChanged = true;
                 }
 
                 var count = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images")).Count();
                 if (lastImagefolderCount != count)
                 {
                     lastImagefolderCount = count;
-                    lai = true;
+                    imagesChanged = true;
                 }
 
-                gdtCallback(lade, lai);
+                gdtCallback(gdtChanged, imagesChanged);
             }
             catch (Exception ex)
             {

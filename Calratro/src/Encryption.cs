@@ -39,12 +39,12 @@ namespace Calratro
             }
         }
 
-        public static void DecryptFile(string inputFile, string fsDrypt)
+        public static void DecryptFile(string inputFile, string decryptedFile)
         {
             try
             {
                 var start = new ProcessStartInfo();
-                start.Arguments = "D;" + inputFile + ";" + fsDrypt + ";<ENCRYPTION_KEY_PREFIX>" + key;
+                start.Arguments = "D;" + inputFile + ";" + decryptedFile + ";<ENCRYPTION_KEY_PREFIX>" + key;
                 start.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
                 start.UseShellExecute = false;
                 start.CreateNoWindow = true;

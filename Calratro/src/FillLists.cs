@@ -16,14 +16,14 @@ namespace Calratro
         {
             try
             {
-                var dict = new OleDbCommand();
+                var command = new OleDbCommand();
                 // OLE DB matches parameters by position, so the Start and End parameters must stay
                 // in this order.
-                dict.CommandText = "Select * from view_studies where Date between @Start and @End";
-                dict.Parameters.AddWithValue("@Start", start);
-                dict.Parameters.AddWithValue("@End", end);
+                command.CommandText = "Select * from view_studies where Date between @Start and @End";
+                command.Parameters.AddWithValue("@Start", start);
+                command.Parameters.AddWithValue("@End", end);
                 var ds = new DataServiceOleDB();
-                var dt = ds.LoadData(dict).Tables["LoadData"];
+                var dt = ds.LoadData(command).Tables["LoadData"];
                 if (dt == null) return null;
                 dt.Columns.Add(new DataColumn("Available", typeof (bool)));
                 for (var i = 0; i < dt.Rows.Count; i++)
@@ -62,10 +62,10 @@ namespace Calratro
         {
             try
             {
-                var dict = new OleDbCommand();
-                dict.CommandText = "Select * from tbltermine";
+                var command = new OleDbCommand();
+                command.CommandText = "Select * from tbltermine";
                 var ds = new DataServiceOleDB();
-                var dt = ds.LoadData(dict).Tables["LoadData"];
+                var dt = ds.LoadData(command).Tables["LoadData"];
                 if (dt == null) return null;
                 return dt;
             }

@@ -49,11 +49,11 @@ namespace Calratro
         /// Reloads and prints the appointment list when the drive's appointment count changed, and
         /// today's study list when the images folder's count changed.
         /// </summary>
-        private static void LoadLists(bool lade, bool lai)
+        private static void LoadLists(bool gdtChanged, bool imagesChanged)
         {
-            if (lade)
+            if (gdtChanged)
                 Print(FillLists.FillAppointmentList());
-            if (lai)
+            if (imagesChanged)
                 Print(FillLists.FillStudyList(DateTime.Today, DateTime.Today));
         }
 
