@@ -104,8 +104,6 @@ namespace Calratro
             // A null PatientID or LastName in a stored row throws inside this filter.
             WorkList = WorkList.Where(x => x.PatientID.StartsWith((patientid ?? "")) && x.LastName.StartsWith((patientname == null ? "" : patientname.Last))).ToList();
             
-            var e = encoding;
-
             var response = new List<DicomCFindResponse>();
             // Each match goes out as a Pending response, and one Success closes the list.
             if (request.SOPClassUID == DicomUID.ModalityWorklistInformationModelFIND)
@@ -118,7 +116,7 @@ namespace Calratro
                 sps.Add(new DicomLongString(DicomTag.PatientID, t.PatientID));
                 // Name components are joined with the DICOM caret, last name first, encoded with
                 // the shared static encoding.
-                sps.Add(new DicomPersonName(DicomTag.PatientName, e, t.LastName + "^" + t.FirstName));
+                sps.Add(new DicomPersonName(DicomTag.PatientName, encoding, t.LastName + "^" + t.FirstName));
                 sps.Add(new DicomDate(DicomTag.PatientBirthDate, t.PatDOB));
                 sps.Add(new DicomCodeString(DicomTag.PatientSex, t.Sex));
                 var sequences = new DicomDataset();

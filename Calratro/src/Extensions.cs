@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using Dicom;
 
 namespace Calratro
@@ -103,8 +102,7 @@ namespace Calratro
                     {
                         try
                         {
-                            PropertyInfo propertyInfo =  obj.GetType().GetProperty(prop.Name);
-                            propertyInfo.SetValue(obj, Convert.ChangeType(row[prop.Name], propertyInfo.PropertyType), null);
+                            prop.SetValue(obj, Convert.ChangeType(row[prop.Name], prop.PropertyType), null);
                         }
                         catch
                         {
